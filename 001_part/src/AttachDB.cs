@@ -91,6 +91,8 @@ namespace AttachDB
 						sDBSource = "(local)\\" + sMSDEsvc.Substring(6);  
 
 					StartService();
+					if (sStatus == "FAILURE")
+						return;
 
 					if (sOption.ToUpper() == "-A" || sOption.ToUpper() == "/A" )
 					{

@@ -373,7 +373,7 @@ namespace AOSConfiguration
 				return;
 			}
 			check= this.SendConnectionString();
-			if(Common.UpdatePurgeSettings(Convert.ToInt32(txtDaysForPurge.Text.Trim()))==true && check==true)
+			if(check==true && Common.UpdatePurgeSettings(Convert.ToInt32(txtDaysForPurge.Text.Trim()))==true)
 			{
 				MessageBox.Show(Common.GetMessageValue(htMessages,"msgUpdated"),Common.GetMessageValue(htMessages,"msgMessage"));
 				Close();}
