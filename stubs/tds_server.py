@@ -64,7 +64,7 @@ def find(name):
 def execute(sql, params):
 	"""Runs one statement with its parameters (names in lower case); returns the result tokens."""
 	value = lambda arg: params.get(arg.lower(), arg.strip("'")) if arg.startswith('@') else arg.strip("'")
-	select = re.fullmatch(r'\s*select\s+(\*|\w+)\s+from\s+sysdatabases\s+where\s+(\w+)\s*=\s*(@\w+)\s*', sql, re.I)
+	select = re.fullmatch(r'\s*select\s+(\*|name|dbid|filename)\s+from\s+sysdatabases\s+where\s+(name|dbid|filename)\s*=\s*(@\w+)\s*', sql, re.I)
 	if select:
 		columns = [('name', 'str'), ('dbid', 'int'), ('filename', 'str')]
 		key = [c for c, _ in columns].index(select[2].lower())

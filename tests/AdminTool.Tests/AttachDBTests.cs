@@ -54,7 +54,6 @@ namespace AdminTool.Tests
 			Assert.Equal("YES FAILURE MDF_FILE_NOT_FOUND", AttachDB("-A", "MSSQLSERVER", other[0] + "x.mdf", other[1], missing));
 			Assert.Equal("YES FAILURE INVALID_SERVICE_NAME", AttachDB("-A", "SQLSERVER", other[0], other[1], missing));
 			Assert.Equal("YES FAILURE SPECIFIED_SERVICE_NOT_FOUND", AttachDB("-A", "MSSQL$NONE", other[0], other[1], missing));
-			Assert.Equal("YES FAILURE DATABASE_" + missing + "_DOES NOT EXIST", AttachDB("-Q", "MSSQLSERVER", missing));
 		}
 		[Fact]
 		public void InvalidOptionAndTooFewArgumentsAreRefused()

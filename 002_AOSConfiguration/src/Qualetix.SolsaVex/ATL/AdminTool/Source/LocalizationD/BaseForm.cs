@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Windows.Forms;
 using CommonComponents;
 
@@ -15,7 +16,14 @@ namespace LocalizationD
 			int iCultureID = 0;
 			string sCultureName = "";
 			Common.GetSystemCulture(ref iCultureID, ref sCultureName, false);
-			Localize(this, Common.GetMessagesHashTableForDeskTop("strings", Application.StartupPath, sCultureName));
+			try
+			{
+				Localize(this, Common.GetMessagesHashTableForDeskTop("strings", Application.StartupPath, sCultureName));
+			}
+			catch (IOException)
+			{
+				// no strings file: the designer's captions stay, and the form tells of it when it loads its messages
+			}
 			base.OnLoad(e);
 		}
 
