@@ -90,8 +90,10 @@ def execute(sql, params):
 		catalog[args[0]] = (args[1], args[2] if len(args) > 2 else '')
 		return done()
 	if procedure == 'sp_detach_db' and len(args) >= 1:
-		if not find(args[0]) or find(args[0]) == 'master':
+		if not find(args[0]):
 			raise SqlError(15010, "The database '%s' does not exist. Supply a valid database name." % args[0])
+		if find(args[0]) == 'master':
+			raise SqlError(3708, 'Cannot detach the master database because it is a system database.')
 		del catalog[find(args[0])]
 		return done()
 	raise SqlError(2812, "Could not find stored procedure '%s'." % call[1])
@@ -101,28 +103,21 @@ def rpc(data):
 	"""sp_executesql: the statement, the parameter declarations, then the values."""
 	p = struct.unpack_from('<I', data)[0]
 	length = struct.unpack_from('<H', data, p)[0]
-	p += 6 if length == 0xFFFF else 4 + 2 * length
-	if (length == 0xFFFF and data[p - 4] != 10) or (length != 0xFFFF and data[p - 2 - 2 * length:p - 2].decode('utf-16-le').lower() != 'sp_executesql'):
+	if length == 0xFFFF:
+		procedure, p = struct.unpack_from('<H', data, p + 2)[0], p + 6
+	else:
+		procedure, p = data[p + 2:p + 2 + 2 * length].decode('utf-16-le').lower(), p + 4 + 2 * length
+	if procedure not in (10, 'sp_executesql'):
 		raise SqlError(2812, 'Only sp_executesql is served.')
 	values = []
 	while p < len(data):
 		name = data[p + 1:p + 1 + 2 * data[p]].decode('utf-16-le').lower()
 		p += 2 + 2 * data[p]
-		if data[p] != 0xE7:
-			raise SqlError(8016, 'Parameter %s: only nvarchar is served.' % name)
-		maxlen = struct.unpack_from('<H', data, p + 1)[0]
-		p += 8
-		if maxlen == 0xFFFF:
-			total, p, raw = struct.unpack_from('<Q', data, p)[0], p + 8, b''
-			while total != 2 ** 64 - 1:
-				size = struct.unpack_from('<I', data, p)[0]
-				raw, p = raw + data[p + 4:p + 4 + size], p + 4 + size
-				if size == 0:
-					break
-		else:
-			size = struct.unpack_from('<H', data, p)[0]
-			raw, p = (None, p + 2) if size == 0xFFFF else (data[p + 2:p + 2 + size], p + 2 + size)
-		values.append((name, None if raw is None else raw.decode('utf-16-le')))
+		if data[p] != 0xE7 or data[p + 1:p + 3] == b'\xff\xff':
+			raise SqlError(8016, 'Parameter %s: only nvarchar up to 4000 characters is served.' % name)
+		size = struct.unpack_from('<H', data, p + 8)[0]
+		values.append((name, None if size == 0xFFFF else data[p + 10:p + 10 + size].decode('utf-16-le')))
+		p += 10 + size % 0xFFFF
 	return execute(values[0][1], dict(values[2:]))
 
 
