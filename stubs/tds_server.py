@@ -4,7 +4,7 @@
 for the statements that AttachDB and AOS Database Configuration send; anything else is refused.
 Settings (environment): TDS_PORT (1433), TDS_INSTANCES (named instances answered by SSRP on UDP 1434,
 ';' between them), TDS_LOGINS (SQL Server logins as user:password, ';' between them). Windows authentication
-is accepted when the login carries an SSPI token (the Kerberos KDC of stubs/kdc.sh issues it)."""
+is accepted when the login carries an SSPI token (the Kerberos KDC that stubs/start.sh sets up issues it)."""
 import os, re, socket, socketserver, struct, threading
 
 PORT = int(os.environ.get('TDS_PORT', '1433'))
@@ -66,9 +66,9 @@ def execute(sql, params):
 	value = lambda arg: params.get(arg.lower(), arg.strip("'")) if arg.startswith('@') else arg.strip("'")
 	select = re.fullmatch(r'\s*select\s+(\*|name|dbid|filename)\s+from\s+sysdatabases\s+where\s+(name|dbid|filename)\s*=\s*(@\w+)\s*', sql, re.I)
 	if select:
-		columns = [('name', 'str'), ('dbid', 'int'), ('filename', 'str')]
-		key = [c for c, _ in columns].index(select[2].lower())
-		shown = range(3) if select[1] == '*' else [[c for c, _ in columns].index(select[1].lower())]
+		columns, names = [('name', 'str'), ('dbid', 'int'), ('filename', 'str')], ['name', 'dbid', 'filename']
+		key = names.index(select[2].lower())
+		shown = range(3) if select[1] == '*' else [names.index(select[1].lower())]
 		rows = [(n, i + 1, f[0]) for i, (n, f) in enumerate(catalog.items())]
 		rows = [[r[c] for c in shown] for r in rows if str(r[key]).lower() == str(value(select[3])).lower()]
 		return table([columns[c] for c in shown], rows)
@@ -129,8 +129,9 @@ def login(data):
 		raise SqlError(18456, "Login failed for user '%s'." % user, 14)
 	if not find(database):
 		raise SqlError(4060, 'Cannot open database "%s" requested by the login. The login failed.' % database, 11)
+	database = find(database)
 	loginack = b'\x01' + bytes.fromhex('74000004') + bvarchar('Microsoft SQL Server') + bytes([8, 0, 0, 194])
-	return token(0xE3, b'\x01' + bvarchar(find(database)) + b'\0') + token(0xE3, b'\x07\x05' + COLLATION + b'\0') + token(0xAD, loginack) + done()
+	return token(0xE3, b'\x01' + bvarchar(database) + b'\0') + token(0xE3, b'\x07\x05' + COLLATION + b'\0') + token(0xAD, loginack) + done()
 
 
 class Connection(socketserver.BaseRequestHandler):
