@@ -37,6 +37,7 @@ namespace AdminTool.Tests
 					Assert.Equal("Serveur", Get<Label>(form, "label2").Text);
 					Assert.Equal("Database", Get<Label>(form, "label1").Text);
 					Assert.Equal("localhost master sa sa False 7", Fields(form));
+					Assert.Equal('*', Get<TextBox>(form, "txtPwd").PasswordChar);
 				}));
 			}
 			finally
@@ -124,6 +125,14 @@ namespace AdminTool.Tests
 			Assert.Equal("SendConnectionString: " + messages[2], entries[entries.Count - 1].Message);
 			Assert.Equal("localhost master sa sa false", ReadConfig());
 			Show(form => Assert.EndsWith(" 7", Fields(form)));
+			string config = Path.Combine(Bin, "DataAccess.config");
+			File.WriteAllText(config, File.ReadAllText(config).Replace("</values>", "<!-- SQL Server login --></values>"));
+			Assert.Single(Show(form =>
+			{
+				Fill(form, "(local)", "master", "sa", "sa", "9");
+				Click(form, "btn_Save");
+			}));
+			Assert.Equal("localhost master sa sa false", ReadConfig());
 		}
 
 		[Fact]

@@ -194,6 +194,7 @@ namespace AOSConfiguration
 			this.txtPwd.Location = new System.Drawing.Point(192, 123);
 			this.txtPwd.MaxLength = 25;
 			this.txtPwd.Name = "txtPwd";
+			this.txtPwd.PasswordChar = '*';
 			this.txtPwd.Size = new System.Drawing.Size(128, 20);
 			this.txtPwd.TabIndex = 4;
 			// 
@@ -527,6 +528,7 @@ namespace AOSConfiguration
 			}
 			catch(Exception e1)
 			{
+				MessageBox.Show(this,e1.Message,Common.GetMessageValue(htMessages,"msgMessage"));
 				ENSClientEventlog.WriteEntry("SendConnectionString: "+e1.Message);
 			}
 			finally
