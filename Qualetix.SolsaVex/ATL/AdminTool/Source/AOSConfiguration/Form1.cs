@@ -340,8 +340,7 @@ namespace AOSConfiguration
 				htMessages = Common.GetMessagesHashTableForDeskTop("strings",Application.StartupPath,sCultureName);
 				ShowConnectionString();
 				SingleApp prevInstance=new SingleApp();
-				int Value=prevInstance.CheckPrevious();
-				if(Value==0)
+				if(prevInstance.CheckPrevious()==0)
 				{
 					int iPurgeDays=Common.GetDaysForPurge();
 					if(iPurgeDays!=0)
@@ -439,7 +438,6 @@ namespace AOSConfiguration
 		}
 		public bool SendConnectionString()
 		{
-			string sConnstring="";
 			SqlConnectionStringBuilder connBuilder=new SqlConnectionStringBuilder();
 			connBuilder.DataSource=txtServer.Text.Trim();
 			connBuilder.InitialCatalog=txtDbName.Text.Trim();
@@ -452,8 +450,7 @@ namespace AOSConfiguration
 			{
 				connBuilder.IntegratedSecurity=true;
 			}
-			sConnstring=connBuilder.ConnectionString;
-			SqlConnection dbCon=new SqlConnection(sConnstring);
+			SqlConnection dbCon=new SqlConnection(connBuilder.ConnectionString);
 			bool bResult=false;
 			try
 			{
@@ -474,8 +471,7 @@ namespace AOSConfiguration
 							XmlNodeList connnodes = node.ChildNodes[0].ChildNodes;
 							foreach(XmlNode _node in connnodes)
 							{
-								string attributevalue="";
-								attributevalue=_node.Attributes["name"].Value;
+								string attributevalue=_node.Attributes["name"].Value;
 								if(attributevalue.ToUpper()=="DATABASE")
 								{
 									_node.Attributes["value"].Value=txtDbName.Text;
@@ -560,8 +556,7 @@ namespace AOSConfiguration
 							XmlNodeList connnodes = node.ChildNodes[0].ChildNodes;
 							foreach(XmlNode _node in connnodes)
 							{
-								string attributevalue="";
-								attributevalue=_node.Attributes["name"].Value;
+								string attributevalue=_node.Attributes["name"].Value;
 								if(attributevalue.ToUpper()=="DATABASE")
 								{
 									txtDbName.Text=_node.Attributes["value"].Value;

@@ -148,8 +148,7 @@ namespace AttachDB
 						}
 						else
 						{
-							string sFilePath = GetMDFFilePath();
-							sStatus = sFilePath;
+							sStatus = GetMDFFilePath();
 							WriteStatusMessage();
 						}					
 					}
@@ -211,8 +210,7 @@ namespace AttachDB
 			SqlConnection sqlConn = null;
 			try
 			{
-				string sQuery = "";			
-				sQuery = "select * from sysdatabases where filename = @filename";
+				string sQuery = "select * from sysdatabases where filename = @filename";
 				string sInConnection ="Initial Catalog=master;" + 
 					"Data Source=" + sDBSource + ";" + 
 					"Trusted_Connection=true";
@@ -258,8 +256,7 @@ namespace AttachDB
 			try
 			{
 				//Build a SQL statement to Atatch the database					
-				string sQuery = "";			
-				sQuery ="exec sp_attach_db @dbname, @filename1, @filename2";
+				string sQuery = "exec sp_attach_db @dbname, @filename1, @filename2";
 				string sInConnection ="Initial Catalog=master;" + 
 					"Data Source=" + sDBSource + ";" + 
 					"Trusted_Connection=true";
@@ -296,8 +293,7 @@ namespace AttachDB
 			try
 			{
 				//Build A SQL statement to Detach the database					
-				string sQuery = "";			
-				sQuery ="exec sp_detach_db @dbname";
+				string sQuery = "exec sp_detach_db @dbname";
 				string sInConnection ="Initial Catalog=master;" + 
 					"Data Source=" + sDBSource + ";" + 
 					"Trusted_Connection=true";
@@ -378,8 +374,7 @@ namespace AttachDB
 						bServiceFound = true;
 						if(arrServiceController[i].Status != ServiceControllerStatus.Running)
 						{	
-							if (arrServiceController[i].Status != ServiceControllerStatus.Running)
-								arrServiceController[i].Start();
+							arrServiceController[i].Start();
 							arrServiceController[i].WaitForStatus(ServiceControllerStatus.Running);
 						}
 					}
